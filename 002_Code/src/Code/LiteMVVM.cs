@@ -1,0 +1,52 @@
+using System.ComponentModel;
+using System.Threading;
+
+namespace Ixrodor
+{
+	/// <summary>
+	/// PropertyChangedイベントをFireProertyChangedでコード化したもの
+	/// </summary>
+	public abstract class NotifyPropertyChangedImpl : INotifyPropertyChanged
+	{
+		private PropertyChangedEventHandler INotifyPropertyChangedPropertyChanged;
+		public event PropertyChangedEventHandler PropertyChanged
+		{
+			add
+			{
+				PropertyChangedEventHandler original, actual;
+				actual = this.INotifyPropertyChangedPropertyChanged;
+				do
+				{
+					original = actual;
+					var desired = (PropertyChangedEventHandler)System.Delegate.Combine(original, value);
+					actual = Interlocked.CompareExchange(ref this.INotifyPropertyChangedPropertyChanged, desired, original);
+				}
+				while (original != actual);
+			}
+			remove
+			{
+				PropertyChangedEventHandler original, actual;
+				actual = this.INotifyPropertyChangedPropertyChanged;
+				do
+				{
+					original = actual;
+					var desired = (PropertyChangedEventHandler)System.Delegate.Remove(original, value);
+					actual = Interlocked.CompareExchange(ref this.INotifyPropertyChangedPropertyChanged, desired, original);
+				}
+				while (original != actual);
+			}
+		}
+
+		/// <summary>
+		/// PropertyChangedイベントを発行する
+		/// </summary>
+		/// <param name="name"></param>
+		protected void FirePropertyChanged(string name)
+		{
+			if (INotifyPropertyChangedPropertyChanged != null)
+			{
+				INotifyPropertyChangedPropertyChanged(this, new PropertyChangedEventArgs(name));
+			}
+		}
+	}
+}

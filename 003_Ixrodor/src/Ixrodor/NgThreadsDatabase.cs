@@ -1,0 +1,12 @@
+using System.Collections.Concurrent;
+
+namespace Ixrodor
+{
+	class NgThreadsDatabase
+	{
+	}
+
+	class NgThreadsRecord
+	{
+	}
+}
