@@ -171,7 +171,7 @@ public class MainForm : Form
 		using (var client = new System.Net.WebClient())
 		{
 			var buf = client.DownloadData(stable.DownloadFilePath);
-			e.Result = Ionic.Zip.ZipFile.Read(buf);
+			e.Result = Ionic.Zip.ZipFile.Read(new System.IO.MemoryStream(buf));
 		}
 	}
 

@@ -92,7 +92,7 @@ internal static class Program
 				return;
 			}
 
-			var filenames = new[] { "update.exe", "Ionic.Zip.Reduced.dll" };
+			var filenames = new[] { "update.exe", "DotNetZip.dll" };
 			var srcPaths = filenames.Select(f => GetRelativeFile(f)).ToArray();
 			var dstPaths = filenames.Select(f => Path.Combine(di.FullName, f)).ToArray();
 

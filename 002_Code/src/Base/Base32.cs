@@ -39,6 +39,30 @@ namespace Ixrodor
 			return data;
 		}
 
+		/// <summary>
+		/// バイト列をBase32でEncodeする(パディングなし)
+		/// </summary>
+		/// <param name="data"></param>
+		/// <returns></returns>
+		public static string ToBase32HexString(byte[] data)
+		{
+			var chars = new char[(data.Length * 8 + 4) / 5];
+			for (int j = 0; j < chars.Length; ++j)
+			{
+				int p = (j * 5) >> 3;
+				int q = (j * 5) & 7;
+
+				int k = data[p] >> q;
+				if (p + 1 < data.Length)
+				{
+					k |= data[p + 1] << (8 - q);
+				}
+				chars[j] = "0123456789ABCDEFGHIJKLMNOPQRSTUV"[k & 31];
+			}
+
+			return new string(chars);
+		}
+
 		static int FromBase32HexChar(char ch)
 		{
 			if (ch <= '9')

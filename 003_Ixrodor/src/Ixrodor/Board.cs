@@ -1,0 +1,7 @@
+namespace Ixrodor
+{
+	public class Board
+	{
+		public string Name { get; set; }
+	}
+}
