@@ -36,5 +36,34 @@ namespace Ixrodor.Tests
 			Assert.True(Directory.Exists(Path.GetDirectoryName(path)));
 			Assert.Equal(Path.Combine(root, date, "_unknown_", "_unknown_", "y.png"), ImageFileManager.GetStoreFilePath(null, null, "y.png"));
 		}
+
+		[Fact]
+		public void ExpiredDateFoldersAreDeletedOrMovedToTheTrash()
+		{
+			var today = Chronos.Now.ToString("yyyy-MM-dd");
+			foreach (var name in new[] { "2020-01-01", "2020-01-02", today })
+			{
+				Directory.CreateDirectory(Path.Combine(root, name, "board"));
+			}
+			Assert.Empty(ImageFileManager.GetExpiredDirectories(-1));
+			var expired = ImageFileManager.GetExpiredDirectories(3);
+			Array.Sort(expired);
+			Assert.Equal(new[] { Path.Combine(root, "2020-01-01"), Path.Combine(root, "2020-01-02") }, expired);
+
+			var trash = Path.Combine(root, "data");
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", trash);
+			ImageFileManager.DeleteExpiredDirectories(new[] { expired[0] }, true);
+			ImageFileManager.DeleteExpiredDirectories(new[] { expired[1] }, false);
+			for (var i = 0; i < 100 && ImageFileManager.GetExpiredDirectories(3).Length > 0; ++i)
+			{
+				System.Threading.Thread.Sleep(50);
+			}
+
+			Assert.Empty(ImageFileManager.GetExpiredDirectories(3));
+			Assert.True(Directory.Exists(Path.Combine(root, today)));
+			Assert.True(Directory.Exists(Path.Combine(trash, "Trash", "files", "2020-01-02", "board")));
+			Assert.False(Directory.Exists(Path.Combine(trash, "Trash", "files", "2020-01-01")));
+			Assert.Contains("Path=" + expired[1], File.ReadAllText(Path.Combine(trash, "Trash", "info", "2020-01-02.trashinfo")));
+		}
 	}
 }
