@@ -92,7 +92,7 @@ namespace Ixrodor.Tests
 
 		/// <summary>
 		/// Runs the relaunched copy in __update_tmp__ in this process, in an AppDomain whose base is that folder,
-		/// with the install folder as the current folder and the stub server as the proxy, as update.exe would run it.
+		/// with the install folder as the current folder, the stub server as the proxy and the stand-in browser engine beside it, as update.exe would run it.
 		/// </summary>
 		public FormDriver RunCopy(params string[] args)
 		{
@@ -101,6 +101,8 @@ namespace Ixrodor.Tests
 			{
 				File.Copy(Path.Combine(Install, file), Path.Combine(copy, file), true);
 			}
+			File.Copy(Path.Combine(Output, "mono-webkit.dll"), Path.Combine(copy, "mono-webkit.dll"), true);
+			Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
 			Directory.SetCurrentDirectory(Install);
 			Environment.SetEnvironmentVariable("http_proxy", Proxy);
 			var domain = AppDomain.CreateDomain("update", null, new AppDomainSetup { ApplicationBase = copy });
@@ -170,10 +172,11 @@ namespace Ixrodor.Tests
 			return form.Controls.Find(name, true).FirstOrDefault() ?? form.Controls.Cast<Control>().First(c => c.Text == name);
 		}
 
-		public bool IsEnabled(string title, string name)
+		/// <summary>The text of the button when it is enabled, else null.</summary>
+		public string EnabledText(string title, string name)
 		{
 			var form = Find(title);
-			return (bool)form.Invoke(new Func<bool>(() => Button(form, name).Enabled));
+			return (string)form.Invoke(new Func<string>(() => Button(form, name).Enabled ? Button(form, name).Text : null));
 		}
 
 		public void Press(string title, string name)

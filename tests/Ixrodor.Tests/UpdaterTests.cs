@@ -70,6 +70,42 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
+		public void ConfirmDialogWaitsForTheAnnouncePageAndAsksAboutANewerRuntime()
+		{
+			using (var updater = new Updater())
+			{
+				var xml = Path.Combine(updater.Served, "v4", "current", "version.xml");
+				File.WriteAllText(xml, File.ReadAllText(xml).Replace("platformVersion=\"4.0\"", "platformVersion=\"99.0\""));
+				var driver = updater.RunCopy();
+				updater.WaitUntil(() => driver.EnabledText("バージョンアップの確認", "update") != null);
+				driver.Press("バージョンアップの確認", "update");
+				Assert.Contains(" 99.0 ", driver.Read("ランタイムバージョンの確認"));
+				driver.Press("ランタイムバージョンの確認", "No");
+				Assert.True(driver.Join());
+				Assert.False(File.Exists(Path.Combine(updater.Install, "NGUrls.Default.txt")));
+			}
+		}
+
+		[Fact]
+		public void InstallsTheStableReleaseOverTheInstallFolderAndRemovesTheCopy()
+		{
+			using (var updater = new Updater())
+			{
+				var driver = updater.RunCopy("--kick-tvtrec");
+				updater.WaitUntil(() => driver.EnabledText("バージョンアップの確認", "update") != null);
+				Assert.Equal("1.1.0へアップデートする", driver.EnabledText("バージョンアップの確認", "update"));
+				driver.Press("バージョンアップの確認", "update");
+				Assert.Equal("アップデートしました。", driver.Read("正常終了"));
+				driver.Press("正常終了", "OK");
+				Assert.True(driver.Join());
+
+				Assert.Contains("Fw *.exe", File.ReadAllText(Path.Combine(updater.Install, "NGUrls.Default.txt")));
+				updater.WaitUntil(() => !Directory.Exists(Path.Combine(updater.Install, "__update_tmp__")));
+				Assert.False(Directory.Exists(Path.Combine(updater.Install, "__update_tmp__")));
+			}
+		}
+
+		[Fact]
 		public void DeleteTmpDirRemovesTheTemporaryFolder()
 		{
 			using (var updater = new Updater())
