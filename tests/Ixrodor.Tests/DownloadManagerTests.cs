@@ -7,8 +7,45 @@ using Xunit;
 
 namespace Ixrodor.Tests
 {
-	public class DownloadManagerTests
+	public class DownloadManagerTests : IDisposable
 	{
+		readonly HttpListener server = new HttpListener();
+		readonly int port;
+		string userAgent;
+
+		/// <summary>A server on 127.0.0.1 that answers /NNN with status NNN and anything else with "image".</summary>
+		public DownloadManagerTests()
+		{
+			DownloadManager.ResetServerDownStatus();
+			port = FreePort();
+			server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			server.Start();
+			new Thread(() =>
+			{
+				while (server.IsListening)
+				{
+					var context = server.GetContext();
+					userAgent = context.Request.UserAgent;
+					int status;
+					if (int.TryParse(context.Request.Url.AbsolutePath.Trim('/'), out status))
+					{
+						context.Response.StatusCode = status;
+					}
+					else
+					{
+						var body = Encoding.ASCII.GetBytes("image");
+						context.Response.OutputStream.Write(body, 0, body.Length);
+					}
+					context.Response.Close();
+				}
+			}) { IsBackground = true }.Start();
+		}
+
+		public void Dispose()
+		{
+			server.Close();
+		}
+
 		static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -18,34 +55,45 @@ namespace Ixrodor.Tests
 			return port;
 		}
 
+		/// <summary>
+		/// Downloads the url and returns the data or the error; "down" when the preprocess handler is told that
+		/// the server is down (the server is marked down just after the failing download reports), null when not queued.
+		/// </summary>
+		object Fetch(string url)
+		{
+			object result = null;
+			var done = new ManualResetEvent(false);
+			if (!DownloadManager.DownloadDataAsync(new Uri(url), this, (u, info, down) => { if (down) { result = "down"; done.Set(); } return !down; },
+				(u, info, response, data, ex) => { result = (object)ex ?? Encoding.ASCII.GetString(data); done.Set(); }, null))
+			{
+				return null;
+			}
+			Assert.True(done.WaitOne(30000));
+			return result;
+		}
+
 		[Fact]
 		public void FetchesFromALocalServer()
 		{
-			var port = FreePort();
-			using (var server = new HttpListener())
-			{
-				server.Prefixes.Add("http://127.0.0.1:" + port + "/");
-				server.Start();
-				string userAgent = null;
-				server.BeginGetContext(ar =>
-				{
-					var context = server.EndGetContext(ar);
-					userAgent = context.Request.UserAgent;
-					var body = Encoding.ASCII.GetBytes("image");
-					context.Response.OutputStream.Write(body, 0, body.Length);
-					context.Response.Close();
-				}, null);
+			Assert.Equal("image", Fetch("http://127.0.0.1:" + port + "/a.png"));
+			Assert.Equal(NetUtility.USER_AGENT, userAgent);
+		}
 
-				byte[] received = null;
-				var done = new ManualResetEvent(false);
-				var url = new Uri("http://127.0.0.1:" + port + "/a.png");
-				Assert.True(DownloadManager.DownloadDataAsync(url, this, (u, info, down) => !down,
-					(u, info, response, data, ex) => { received = data; done.Set(); }, null));
+		[Fact]
+		public void AServerIsDownAfterA5xxOtherThan502OrARefusedConnectionUntilReset()
+		{
+			var host = "http://127.0.0.1:" + port + "/";
+			Assert.IsType<WebException>(Fetch(host + "502"));
+			Assert.IsType<WebException>(Fetch(host + "404"));
+			Assert.Equal("image", Fetch(host + "a.png"));
+			Assert.IsType<WebException>(Fetch(host + "503"));
+			Assert.Contains(Fetch(host + "a.png"), new object[] { null, "down" });
 
-				Assert.True(done.WaitOne(20000));
-				Assert.Equal("image", Encoding.ASCII.GetString(received));
-				Assert.Equal(NetUtility.USER_AGENT, userAgent);
-			}
+			Assert.Equal(WebExceptionStatus.ConnectFailure, ((WebException)Fetch("http://localhost:" + FreePort() + "/a.png")).Status);
+			Assert.Contains(Fetch("http://localhost:" + port + "/a.png"), new object[] { null, "down" });
+
+			DownloadManager.ResetServerDownStatus();
+			Assert.Equal("image", Fetch(host + "a.png"));
 		}
 	}
 }

@@ -65,5 +65,37 @@ namespace Ixrodor.Tests
 			Assert.False(Directory.Exists(Path.Combine(trash, "Trash", "files", "2020-01-01")));
 			Assert.Contains("Path=" + expired[1], File.ReadAllText(Path.Combine(trash, "Trash", "info", "2020-01-02.trashinfo")));
 		}
+
+		[Fact]
+		public void SavedImagesAreReadBackFromTheirFolder()
+		{
+			ImageFileManager.GroupImagesByDate = false;
+			var board = new Board { Name = ".." };
+			ImageFileManager.Save(board, null, "a.png", new byte[] { 1, 2 });
+			var path = Path.Combine(root, "--", "_unknown_", "a.png");
+			Assert.Equal(new byte[] { 1, 2 }, ImageFileManager.ReadCacheFile(path));
+			File.WriteAllBytes(path, new byte[0]);
+			Assert.Null(ImageFileManager.ReadCacheFile(path));
+			Assert.Null(ImageFileManager.ReadCacheFile(Path.Combine(root, "none.png")));
+		}
+
+		[Fact]
+		public void FileNamesAndExtensionsComeFromTheUrlAndTheImageFormat()
+		{
+			Assert.Equal("c.jpg", ImageFileManager.ExtractFileNameFromUrl(new Uri("http://h.example/a/b/c.jpg?size=1")));
+			Assert.Equal("pic(1).png", ImageFileManager.ExtractFileNameFromUrl(new Uri("http://h.example/view?file=x.gif&name=pic(1).png")));
+			Assert.Equal("view", ImageFileManager.ExtractFileNameFromUrl(new Uri("http://h.example/view")));
+
+			Assert.Equal("a.png", ImageFileManager.SupplyProperExtention("a.img", System.Drawing.Imaging.ImageFormat.Png.Guid));
+			Assert.Equal("a.jpg", ImageFileManager.SupplyProperExtention("a", System.Drawing.Imaging.ImageFormat.Jpeg.Guid));
+			Assert.Equal("a.img", ImageFileManager.SupplyProperExtention("a.img", Guid.NewGuid()));
+
+			Assert.True(ImageFileManager.HasImageFileExtension(new Uri("http://h.example/a.JPEG")));
+			Assert.True(ImageFileManager.HasImageFileExtension(new Uri("http://h.example/view?a.gif")));
+			Assert.True(ImageFileManager.HasImageFileExtension(new Uri("http://h.example/view#a.png")));
+			Assert.False(ImageFileManager.HasImageFileExtension(new Uri("http://h.example/a.html")));
+			Assert.True(ImageFileManager.IsImageFileExtension(".Tif"));
+			Assert.False(ImageFileManager.IsImageFileExtension(".wmf"));
+		}
 	}
 }
