@@ -1,19 +1,10 @@
 using System;
-using System.Threading;
 using Xunit;
 
 namespace Ixrodor.Tests
 {
 	public class CacheListTests
 	{
-		static void WaitUntil(Func<bool> condition)
-		{
-			for (var i = 0; i < 100 && !condition(); ++i)
-			{
-				Thread.Sleep(50);
-			}
-		}
-
 		[Fact]
 		public void CleanerDropsEntriesPastTheirAgeOrCount()
 		{
@@ -21,7 +12,7 @@ namespace Ixrodor.Tests
 			{
 				byAge.Add("old", Chronos.UtcNow.AddHours(-1));
 				byAge.Add("new");
-				WaitUntil(() => byAge.Count == 1);
+				Wait.Until(() => byAge.Count == 1);
 				Assert.Equal(new[] { "new" }, byAge.ToArray());
 			}
 			using (var byCount = new CacheList<int>(3, "count"))
@@ -30,7 +21,7 @@ namespace Ixrodor.Tests
 				{
 					byCount.Add(i, Chronos.UtcNow.AddSeconds(i));
 				}
-				WaitUntil(() => byCount.Count < 3);
+				Wait.Until(() => byCount.Count < 3);
 				Assert.Equal(new[] { 4, 3 }, byCount.ToArray());
 			}
 		}

@@ -54,10 +54,7 @@ namespace Ixrodor.Tests
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", trash);
 			ImageFileManager.DeleteExpiredDirectories(new[] { expired[0] }, true);
 			ImageFileManager.DeleteExpiredDirectories(new[] { expired[1] }, false);
-			for (var i = 0; i < 100 && ImageFileManager.GetExpiredDirectories(3).Length > 0; ++i)
-			{
-				System.Threading.Thread.Sleep(50);
-			}
+			Wait.Until(() => ImageFileManager.GetExpiredDirectories(3).Length == 0);
 
 			Assert.Empty(ImageFileManager.GetExpiredDirectories(3));
 			Assert.True(Directory.Exists(Path.Combine(root, today)));

@@ -111,7 +111,12 @@ namespace Ixrodor.Tests
 			return driver;
 		}
 
-		public void WaitUntil(Func<bool> condition)
+	}
+
+	public static class Wait
+	{
+		/// <summary>Waits up to 20 seconds for the condition.</summary>
+		public static void Until(Func<bool> condition)
 		{
 			for (var i = 0; i < 200 && !condition(); ++i)
 			{

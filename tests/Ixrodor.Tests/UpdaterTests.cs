@@ -20,7 +20,7 @@ namespace Ixrodor.Tests
 
 				Assert.Equal(new[] { "DotNetZip.dll", "update.exe" }, Directory.GetFiles(Path.GetDirectoryName(copy)).Select(Path.GetFileName).OrderBy(f => f));
 				string[] relaunched = null;
-				updater.WaitUntil(() => (relaunched = FindProcess(copy)) != null);
+				Wait.Until(() => (relaunched = FindProcess(copy)) != null);
 				Assert.NotNull(relaunched);
 				Assert.Equal("--kick-ixrodor", relaunched.Last());
 				System.Diagnostics.Process.GetProcessById(int.Parse(relaunched[0])).Kill();
@@ -77,7 +77,7 @@ namespace Ixrodor.Tests
 				var xml = Path.Combine(updater.Served, "v4", "current", "version.xml");
 				File.WriteAllText(xml, File.ReadAllText(xml).Replace("platformVersion=\"4.0\"", "platformVersion=\"99.0\""));
 				var driver = updater.RunCopy();
-				updater.WaitUntil(() => driver.EnabledText("バージョンアップの確認", "update") != null);
+				Wait.Until(() => driver.EnabledText("バージョンアップの確認", "update") != null);
 				driver.Press("バージョンアップの確認", "update");
 				Assert.Contains(" 99.0 ", driver.Read("ランタイムバージョンの確認"));
 				driver.Press("ランタイムバージョンの確認", "No");
@@ -92,7 +92,7 @@ namespace Ixrodor.Tests
 			using (var updater = new Updater())
 			{
 				var driver = updater.RunCopy("--kick-tvtrec");
-				updater.WaitUntil(() => driver.EnabledText("バージョンアップの確認", "update") != null);
+				Wait.Until(() => driver.EnabledText("バージョンアップの確認", "update") != null);
 				Assert.Equal("1.1.0へアップデートする", driver.EnabledText("バージョンアップの確認", "update"));
 				driver.Press("バージョンアップの確認", "update");
 				Assert.Equal("アップデートしました。", driver.Read("正常終了"));
@@ -100,7 +100,7 @@ namespace Ixrodor.Tests
 				Assert.True(driver.Join());
 
 				Assert.Contains("Fw *.exe", File.ReadAllText(Path.Combine(updater.Install, "NGUrls.Default.txt")));
-				updater.WaitUntil(() => !Directory.Exists(Path.Combine(updater.Install, "__update_tmp__")));
+				Wait.Until(() => !Directory.Exists(Path.Combine(updater.Install, "__update_tmp__")));
 				Assert.False(Directory.Exists(Path.Combine(updater.Install, "__update_tmp__")));
 			}
 		}
