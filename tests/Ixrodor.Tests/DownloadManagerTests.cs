@@ -46,7 +46,7 @@ namespace Ixrodor.Tests
 			server.Close();
 		}
 
-		static int FreePort()
+		internal static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();

@@ -37,10 +37,7 @@ namespace Ixrodor.Tests
 				Directory.CreateDirectory(Path.GetDirectoryName(target));
 				File.Copy(file, target);
 			}
-			var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-			listener.Start();
-			Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			Port = DownloadManagerTests.FreePort();
 			server = Mono(Output, "UpdateServer.exe \"" + Served + "\" " + Port);
 			for (var i = 0; i < 100; ++i)
 			{
