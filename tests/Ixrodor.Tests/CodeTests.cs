@@ -190,7 +190,8 @@ namespace Ixrodor.Tests
 		[Fact]
 		public void FrameworkIsDetectedFromTheRegistry()
 		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "ixrodor-registry-" + Guid.NewGuid().ToString("N")));
+			var store = Path.Combine(Path.GetTempPath(), "ixrodor-registry-" + Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", store);
 			const string ndp = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\";
 			Registry.SetValue(ndp + @"v4\Full", "Install", 1);
 			Registry.SetValue(ndp + @"v4\Full", "Version", "4.5.51209");
@@ -210,6 +211,10 @@ namespace Ixrodor.Tests
 			finally
 			{
 				Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\NET Framework Setup");
+				if (Directory.Exists(store))
+				{
+					Directory.Delete(store, true);
+				}
 			}
 		}
 	}
