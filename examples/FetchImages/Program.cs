@@ -3,7 +3,6 @@
 // Skips URLs that NGUrls.txt rules out and data listed in NGFiles.txt, saves the rest under images/ by date,
 // and remembers the URLs already done.
 using System;
-using System.IO;
 using System.Threading;
 
 namespace Ixrodor

@@ -8,7 +8,6 @@ namespace Microsoft.VisualBasic.FileIO
 {
 	public enum UIOption
 	{
-		OnlyErrorDialogs = 2,
 		AllDialogs = 3,
 	}
 
@@ -21,7 +20,6 @@ namespace Microsoft.VisualBasic.FileIO
 	public enum UICancelOption
 	{
 		DoNothing = 2,
-		ThrowException = 3,
 	}
 
 	public static class FileSystem
