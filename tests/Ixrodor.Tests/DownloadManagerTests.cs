@@ -57,7 +57,7 @@ namespace Ixrodor.Tests
 
 		/// <summary>
 		/// Downloads the url and returns the data or the error; "down" when the preprocess handler is told that
-		/// the server is down (the server is marked down just after the failing download reports), null when not queued.
+		/// the server is down (the server is marked down just after the failing download reports, so tests wait for it), null when not queued.
 		/// </summary>
 		object Fetch(string url)
 		{
@@ -87,10 +87,13 @@ namespace Ixrodor.Tests
 			Assert.IsType<WebException>(Fetch(host + "404"));
 			Assert.Equal("image", Fetch(host + "a.png"));
 			Assert.IsType<WebException>(Fetch(host + "503"));
-			Assert.Contains(Fetch(host + "a.png"), new object[] { null, "down" });
+			object result = null;
+			Wait.Until(() => (result = Fetch(host + "a.png")) is null or "down");
+			Assert.Contains(result, new object[] { null, "down" });
 
 			Assert.Equal(WebExceptionStatus.ConnectFailure, ((WebException)Fetch("http://localhost:" + FreePort() + "/a.png")).Status);
-			Assert.Contains(Fetch("http://localhost:" + port + "/a.png"), new object[] { null, "down" });
+			Wait.Until(() => (result = Fetch("http://localhost:" + port + "/a.png")) is null or "down");
+			Assert.Contains(result, new object[] { null, "down" });
 
 			DownloadManager.ResetServerDownStatus();
 			Assert.Equal("image", Fetch(host + "a.png"));
