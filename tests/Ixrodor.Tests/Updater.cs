@@ -39,18 +39,18 @@ namespace Ixrodor.Tests
 			}
 			Port = DownloadManagerTests.FreePort();
 			server = Mono(Output, "UpdateServer.exe \"" + Served + "\" " + Port);
-			for (var i = 0; i < 100; ++i)
+			Wait.Until(() =>
 			{
 				try
 				{
 					new TcpClient("127.0.0.1", Port).Close();
-					break;
+					return true;
 				}
 				catch (SocketException)
 				{
-					Thread.Sleep(100);
+					return false;
 				}
-			}
+			});
 		}
 
 		public void Dispose()
