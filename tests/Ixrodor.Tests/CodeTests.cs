@@ -37,6 +37,13 @@ namespace Ixrodor.Tests
 			span.Set(TimeSpan.FromHours(2));
 			Assert.Equal(new DateTime(2026, 1, 2, 22, 0, 0), time - span);
 			Assert.Equal(TimeSpan.FromHours(2), (TimeSpan)span);
+
+			// a value read while another thread sets it
+			var reads = 0;
+			new Thread(() => { while (reads < 100000) time.Set(DateTime.UtcNow); }) { IsBackground = true }.Start();
+			new Thread(() => { for (; reads < 100000; ++reads) _ = (DateTime)time; }) { IsBackground = true }.Start();
+			Wait.Until(() => reads == 100000);
+			Assert.Equal(100000, reads);
 		}
 
 		[Fact]
@@ -207,6 +214,9 @@ namespace Ixrodor.Tests
 				Assert.False(Platform.Framework.V35.ORGInstalled);
 				Assert.False(Platform.Framework.V30.Available);
 				Assert.Equal(4, Platform.Runtime.Version.Major);
+
+				Registry.SetValue(ndp + @"v4\Full", "Version", "4.8.04084");
+				Assert.True(Platform.Framework.IsCompatibleForV45);
 			}
 			finally
 			{

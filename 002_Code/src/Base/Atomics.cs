@@ -51,7 +51,7 @@ namespace Ixrodor
 		/// <returns></returns>
 		public static implicit operator DateTime(AtomicDateTime obj)
 		{
-			return obj.Value;
+			return obj.value;
 		}
 
 		/// <summary>
@@ -122,7 +122,7 @@ namespace Ixrodor
 		/// <returns></returns>
 		public static implicit operator TimeSpan(AtomicTimeSpan obj)
 		{
-			return obj.Value;
+			return obj.value;
 		}
 
 		/// <summary>

@@ -117,6 +117,8 @@ namespace Ixrodor
 					{
 						var time = Chronos.UtcNow;
 						var pair = list.Last;
+						if (list.Count <= minsize)
+							break;
 
 						// この要素はまだ有効中である
 						if (pair.Value.Time + duration > time && list.Count < maxsize)
@@ -329,7 +331,10 @@ namespace Ixrodor
 		/// <returns></returns>
 		public DateTime GetLastUpdatedTime(T value)
 		{
-			return dict[value].Value.Time;
+			lock (this)
+			{
+				return dict[value].Value.Time;
+			}
 		}
 
 		/// <summary>
@@ -339,17 +344,16 @@ namespace Ixrodor
 		/// <returns></returns>
 		public T[] ToArray(int limit)
 		{
-			var array = new T[Math.Max(0, Math.Min(limit, list.Count))];
-
 			lock (this)
 			{
+				var array = new T[Math.Max(0, Math.Min(limit, list.Count))];
 				var i = 0;
 				var current = list.First;
 				for (; current != null && i < array.Length && limit-- > 0; current = current.Next)
 					array[i++] = current.Value.Value;
-			}
 
-			return array;
+				return array;
+			}
 		}
 
 		/// <summary>

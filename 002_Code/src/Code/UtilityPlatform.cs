@@ -25,7 +25,7 @@ namespace Ixrodor
 			}
 			static int GetServicePackLevel(string keyName)
 			{
-				return int.Parse(Registry.GetValue(keyName, "SP", (int)0).ToString());
+				return int.Parse((Registry.GetValue(keyName, "SP", (int)0) ?? 0).ToString());
 			}
 
 			public static bool IsCompatibleForV40F { get { return V4.FullInstalled; } }
@@ -89,7 +89,7 @@ namespace Ixrodor
 				public static bool V40FORGInstalled { get { return VersionOfFull == new Version("4.0.30319.0"); } }
 				public static bool V40CORGInstalled { get { return VersionOfClient == new Version("4.0.30319.0"); } }
 
-				public static bool V45Installed { get { return FullInstalled && VersionOfFull.Minor == 5; } }
+				public static bool V45Installed { get { return FullInstalled && VersionOfFull.Minor >= 5; } }
 			}
 
 			/// <summary>
