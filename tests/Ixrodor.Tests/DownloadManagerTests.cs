@@ -80,6 +80,26 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
+		public void CancelAsyncDropsOnlyTheOwnersQueuedDownloads()
+		{
+			var url = new Uri("http://127.0.0.1:" + port + "/a.png");
+			var gate = new ManualResetEvent(false);
+			var entered = 0;
+			var ran = "";
+			for (var i = 0; i < 4; ++i)
+			{
+				DownloadManager.DownloadDataAsync(url, gate, (u, info, down) => { Interlocked.Increment(ref entered); return !gate.WaitOne(30000); }, null, null);
+			}
+			Wait.Until(() => entered == 4);
+			DownloadManager.DownloadDataAsync(url, "a", (u, info, down) => { ran += info; return false; }, null, "a");
+			DownloadManager.DownloadDataAsync(url, "b", (u, info, down) => { ran += info; return false; }, null, "b");
+			DownloadManager.CancelAsync("a");
+			gate.Set();
+			Wait.Until(() => ran.Length > 0);
+			Assert.Equal("b", ran);
+		}
+
+		[Fact]
 		public void AServerIsDownAfterA5xxOtherThan502OrARefusedConnectionUntilReset()
 		{
 			var host = "http://127.0.0.1:" + port + "/";

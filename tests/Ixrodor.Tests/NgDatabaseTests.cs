@@ -70,6 +70,7 @@ namespace Ixrodor.Tests
 			{
 				"# rules of every part and type",
 				"Hs img.",
+				"Pr [unclosed /// an invalid pattern skips only its rule",
 				"He .test /// hosts ending in .test",
 				"Nq 8080",
 				"Sq a.example:81",
@@ -96,6 +97,7 @@ namespace Ixrodor.Tests
 			}
 			Assert.True(NgUrlsDatabase.IsMatch("not a url"));
 			Assert.False(NgUrlsDatabase.IsMatch("not a url", false));
+			Assert.Equal("?q=1", new NgUrlsValue(new Uri("http://a.example/?q=1")).GetPart(NgUrlsPart.Query));
 		}
 	}
 }

@@ -221,7 +221,7 @@ namespace Ixrodor
 			{
 				lock (this) {
 					foreach (DownloadTask t in queue) {
-						if (t.Owner != owner) {
+						if (t.Owner == owner) {
 							t.CancelPending = true;
 						}
 					}

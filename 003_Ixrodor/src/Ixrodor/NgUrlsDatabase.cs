@@ -45,6 +45,7 @@ namespace Ixrodor
 							NgUrlsRecord r = NgUrlsRecord.ParseLine(line);
 							list.Add(r);
 						} catch (FormatException) {
+						} catch (ArgumentException) {
 						}
 					}
 				}

@@ -96,4 +96,5 @@ namespace Ixrodor {
                 case NgUrlsPart.Path: return Path;
                 case NgUrlsPart.File: return File;
                 case NgUrlsPart.Dir: return Dir;
+                case NgUrlsPart.Query: return url.Query;
                 default: throw new ArgumentException(); }}}}
