@@ -76,6 +76,8 @@ namespace Ixrodor.Tests
 			{
 				var xml = Path.Combine(updater.Served, "v4", "current", "version.xml");
 				File.WriteAllText(xml, File.ReadAllText(xml).Replace("platformVersion=\"4.0\"", "platformVersion=\"99.0\""));
+				var page = Path.Combine(updater.Served, "v4", "releases", "1.1.0.html");
+				File.WriteAllText(page, File.ReadAllText(page).Replace("h1>", "h2>"));
 				var driver = updater.RunCopy();
 				Wait.Until(() => driver.EnabledText("バージョンアップの確認", "update") != null);
 				driver.Press("バージョンアップの確認", "update");

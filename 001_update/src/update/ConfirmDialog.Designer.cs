@@ -38,8 +38,12 @@ public class ConfirmDialog : Form
 
 	private void browser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
 	{
-		var h1rect = browser.Document.Body.GetElementsByTagName("h1")[0].OffsetRectangle;
-		browser.Document.Window.ScrollTo(0, h1rect.Y - h1rect.Height);
+		var h1s = browser.Document.Body.GetElementsByTagName("h1");
+		if (h1s.Count > 0)
+		{
+			var h1rect = h1s[0].OffsetRectangle;
+			browser.Document.Window.ScrollTo(0, h1rect.Y - h1rect.Height);
+		}
 		progressinfo.Visible = false;
 		browser.Visible = true;
 		update.Enabled = true;
