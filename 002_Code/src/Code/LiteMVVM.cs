@@ -8,30 +8,30 @@ namespace Ixrodor
 	/// </summary>
 	public abstract class NotifyPropertyChangedImpl : INotifyPropertyChanged
 	{
-		private PropertyChangedEventHandler INotifyPropertyChangedPropertyChanged;
+		private PropertyChangedEventHandler propertyChanged;
 		public event PropertyChangedEventHandler PropertyChanged
 		{
 			add
 			{
 				PropertyChangedEventHandler original, actual;
-				actual = this.INotifyPropertyChangedPropertyChanged;
+				actual = this.propertyChanged;
 				do
 				{
 					original = actual;
 					var desired = (PropertyChangedEventHandler)System.Delegate.Combine(original, value);
-					actual = Interlocked.CompareExchange(ref this.INotifyPropertyChangedPropertyChanged, desired, original);
+					actual = Interlocked.CompareExchange(ref this.propertyChanged, desired, original);
 				}
 				while (original != actual);
 			}
 			remove
 			{
 				PropertyChangedEventHandler original, actual;
-				actual = this.INotifyPropertyChangedPropertyChanged;
+				actual = this.propertyChanged;
 				do
 				{
 					original = actual;
 					var desired = (PropertyChangedEventHandler)System.Delegate.Remove(original, value);
-					actual = Interlocked.CompareExchange(ref this.INotifyPropertyChangedPropertyChanged, desired, original);
+					actual = Interlocked.CompareExchange(ref this.propertyChanged, desired, original);
 				}
 				while (original != actual);
 			}
@@ -43,9 +43,9 @@ namespace Ixrodor
 		/// <param name="name"></param>
 		protected void FirePropertyChanged(string name)
 		{
-			if (INotifyPropertyChangedPropertyChanged != null)
+			if (propertyChanged != null)
 			{
-				INotifyPropertyChangedPropertyChanged(this, new PropertyChangedEventArgs(name));
+				propertyChanged(this, new PropertyChangedEventArgs(name));
 			}
 		}
 	}

@@ -13,7 +13,7 @@ namespace Ixrodor
 		{
 			static bool IsInstalled(string keyName)
 			{
-				return Convert.ToString(Registry.GetValue(keyName, "Install", (string)"0")) == "1";
+				return Convert.ToString(Registry.GetValue(keyName, "Install", "0")) == "1";
 			}
 			static Version GetVersion(string keyName)
 			{
@@ -25,7 +25,7 @@ namespace Ixrodor
 			}
 			static int GetServicePackLevel(string keyName)
 			{
-				return int.Parse((Registry.GetValue(keyName, "SP", (int)0) ?? 0).ToString());
+				return int.Parse((Registry.GetValue(keyName, "SP", 0) ?? 0).ToString());
 			}
 
 			public static bool IsCompatibleForV40F { get { return V4.FullInstalled; } }
