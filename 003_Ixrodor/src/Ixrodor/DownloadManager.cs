@@ -59,7 +59,7 @@ namespace Ixrodor
 				public object Owner;
 				public object UserInfo;
 				public bool CancelPending;
-				public DownloadPreprocessHandler PreprocessHander;
+				public DownloadPreprocessHandler PreprocessHandler;
 				public DownloadCompleteHandler PostprocessHandler;
 			}
 
@@ -78,7 +78,7 @@ namespace Ixrodor
 					Url = url,
 					Owner = owner,
 					UserInfo = userInfo,
-					PreprocessHander = preprocessHandler,
+					PreprocessHandler = preprocessHandler,
 					PostprocessHandler = postprocessHandler,
 				};
 				lock (this) {
@@ -120,7 +120,7 @@ namespace Ixrodor
 					serverDown = down.ContainsKey(arg.Url.Host);
 				}
 				try {
-					if (!arg.PreprocessHander(arg.Url, arg.UserInfo, serverDown)) {
+					if (!arg.PreprocessHandler(arg.Url, arg.UserInfo, serverDown)) {
 						Thread.Sleep(30);
 						return;
 					}

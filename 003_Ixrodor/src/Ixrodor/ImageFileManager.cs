@@ -159,8 +159,7 @@ namespace Ixrodor
 		}
 		public static bool IsImageFileExtension(string extension)
 		{
-			string lower = extension.ToLower();
-			switch (lower) {
+			switch (extension.ToLower()) {
 				case ".bmp":
 				case ".gif":
 				case ".png":
@@ -208,8 +207,8 @@ namespace Ixrodor
 			if (daysToHoldSavedImages < 0) {
 				return new string[0];
 			}
-			DateTime threshould = Chronos.Now.AddDays(-daysToHoldSavedImages);
-			return EnumContainers().Where(dir => GetDateOfContainer(dir) < threshould).ToArray();
+			DateTime threshold = Chronos.Now.AddDays(-daysToHoldSavedImages);
+			return EnumContainers().Where(dir => GetDateOfContainer(dir) < threshold).ToArray();
 		}
 		public static void DeleteExpiredDirectories(string[] dirs, bool deleteCompletely)
 		{
