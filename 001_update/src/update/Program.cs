@@ -70,12 +70,12 @@ internal static class Program
 				return;
 			}
 
-			var system = GetRelativeFile(TempDir);
+			var tempPath = GetRelativeFile(TempDir);
 			try
 			{
-				if (Directory.Exists(system))
+				if (Directory.Exists(tempPath))
 				{
-					Directory.Delete(system, true);
+					Directory.Delete(tempPath, true);
 				}
 			}
 			catch (DirectoryNotFoundException)
@@ -84,7 +84,7 @@ internal static class Program
 			System.IO.DirectoryInfo di;
 			try
 			{
-				di = Directory.CreateDirectory(system);
+				di = Directory.CreateDirectory(tempPath);
 			}
 			catch (Exception e)
 			{
